@@ -188,7 +188,7 @@ public static class DigSettings
         }
         BeginEdit();
         HearthBelowPlugin.SavedDigMode.Value = Mode == HearthBelowPlugin.DigStyle.Blast
-            ? HearthBelowPlugin.DigStyle.Timed
+            ? HearthBelowPlugin.DigStyle.Gradual
             : HearthBelowPlugin.DigStyle.Blast;
         return true;
     }
