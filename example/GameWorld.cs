@@ -79,8 +79,10 @@ public sealed class GameWorld
 		return go;
 	}
 
+	// Unloads the world, with the terrain compilers the game spawned in it.
 	public void Destroy()
 	{
+		foreach (TerrainComp compiler in TerrainComp.s_instances.ToArray()) Object.Destroy(compiler.gameObject);
 		Object.Destroy(_root);
 		Player.m_localPlayer = null;
 	}
