@@ -13,7 +13,7 @@ public class BepInPlugin(string GUID, string Name, string Version) : Attribute
 {
 	public string GUID { get; } = GUID;
 	public string Name { get; } = Name;
-	public Version Version { get; } = System.Version.Parse(Version);
+	public string Version { get; } = Version;
 }
 
 public static class Paths

@@ -124,7 +124,6 @@ public class ZNet : MonoBehaviour
 	private void Awake() => instance = this;
 
 	public bool IsServer() => m_isServer;
-	public List<ZNetPeer> GetPeers() => m_peers;
 	public static ConnectionStatus GetConnectionStatus() => m_connectionStatus;
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

@@ -90,9 +90,6 @@ public struct Color
 	}
 
 	public static Color white => new(1f, 1f, 1f, 1f);
-
-	public override string ToString() =>
-		string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 public static class Mathf

@@ -47,7 +47,6 @@ public class Object
 	public static bool operator !=(Object a, Object b) => !(a == b);
 	public override bool Equals(object other) => base.Equals(other);
 	public override int GetHashCode() => base.GetHashCode();
-	public override string ToString() => name;
 }
 
 public sealed class GameObject : Object
@@ -263,7 +262,6 @@ public enum KeyCode
 	Alpha1 = 49,
 	Alpha2 = 50,
 	Keypad5 = 261,
-	LeftShift = 304,
 	LeftAlt = 308,
 }
 
