@@ -87,7 +87,7 @@ public sealed class GameObject : Object
 		Components.Add(component);
 	}
 
-	public T GetComponent<T>() => Components.Where(c => c != null).OfType<T>().FirstOrDefault();
+	public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
 
 	public T GetComponentInChildren<T>(bool includeInactive = false) =>
 		GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -102,7 +102,7 @@ public sealed class GameObject : Object
 	private static void Collect<T>(GameObject go, bool includeInactive, List<T> found)
 	{
 		if (!includeInactive && !go.activeInHierarchy) return;
-		found.AddRange(go.Components.Where(c => c != null).OfType<T>());
+		found.AddRange(go.Components.OfType<T>());
 		foreach (Transform child in go.transform.Children)
 			Collect(child.gameObject, includeInactive, found);
 	}
