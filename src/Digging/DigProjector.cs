@@ -135,6 +135,8 @@ public class DigProjector : MonoBehaviour
         BuildFill(material);
 
         BuildImpact(material);
+        // Every renderer holds its own copy, so the template is no longer needed.
+        Destroy(material);
 
         return true;
     }
