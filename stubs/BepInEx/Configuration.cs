@@ -97,7 +97,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 	public override string GetSerializedValue() => _value switch
 	{
 		float f => f.ToString(CultureInfo.InvariantCulture),
-		bool b => b ? "true" : "false",
 		Color c => string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => ((int)Math.Round(Mathf.Clamp01(v) * 255f)).ToString("X2"))),
 		_ => _value?.ToString() ?? "",
 	};
@@ -117,9 +116,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 	private static object Parse(string value)
 	{
 		Type type = typeof(T);
-		if (type == typeof(string)) return value;
 		if (type == typeof(float)) return float.Parse(value, CultureInfo.InvariantCulture);
-		if (type == typeof(bool)) return bool.Parse(value);
 		if (type.IsEnum) return Enum.Parse(type, value, true);
 		if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(value);
 		if (type == typeof(Color))

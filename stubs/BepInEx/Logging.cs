@@ -12,7 +12,6 @@ public class ManualLogSource(string sourceName)
 	public void LogDebug(object data) => Log("Debug", data);
 	public void LogInfo(object data) => Log("Info", data);
 	public void LogWarning(object data) => Log("Warning", data);
-	public void LogError(object data) => Log("Error", data);
 }
 
 public static class Logger
