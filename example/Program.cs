@@ -134,7 +134,7 @@ void Connect()
 
 	Console.WriteLine("== This client connects to a server of another build (0.7.0), which refuses it");
 	(ZRpc otherServer, ZRpc toOther) = ZRpc.Connect("server-c", "client");
-	otherServer.Register<ZPackage>("PeerInfo", (rpc, _) => rpc.Invoke("Error", 3));
+	otherServer.Register<ZPackage>("PeerInfo", (rpc, _) => rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion));
 	otherServer.Invoke("HearthBelow_VersionCheck", Package(p => p.Write("0.7.0")));
 	client.OnNewConnection(new ZNetPeer(toOther));
 	FejdStartup menu = world.Add("StartMenu").AddComponent<FejdStartup>();

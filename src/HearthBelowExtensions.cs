@@ -1,4 +1,3 @@
-using System;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Splatform;
@@ -30,13 +29,12 @@ public static class RegisterAndCheckVersion
 	private static void Prefix(ZNetPeer peer, ref ZNet __instance)
 	{
 		HearthBelowPlugin.HearthBelowLogger.LogDebug("Registering version RPC handler");
-		peer.m_rpc.Register<ZPackage>("HearthBelow_VersionCheck", new Action<ZRpc, ZPackage>(RpcHandlers.RPC_HearthBelow_Version));
+		peer.m_rpc.Register<ZPackage>("HearthBelow_VersionCheck", RpcHandlers.RPC_HearthBelow_Version);
 		HearthBelowPlugin.HearthBelowLogger.LogInfo("Invoking version check");
-		ZPackage zpackage = new();
-		// This literal is the version announced to the peer, so builds that must accept each other
-		// have to send the same string.
-		zpackage.Write("0.6.1");
-		peer.m_rpc.Invoke("HearthBelow_VersionCheck", new object[] { zpackage });
+		ZPackage package = new();
+		// Builds that must accept each other have to send the same version string.
+		package.Write(HearthBelowPlugin.ModVersion);
+		peer.m_rpc.Invoke("HearthBelow_VersionCheck", package);
 	}
 }
 
@@ -55,7 +53,7 @@ public static class VerifyClient
 		HearthBelowPlugin.HearthBelowLogger.LogWarning($"Peer ({rpc.m_socket.GetHostName()}) never sent version or couldn't due to previous disconnect, disconnecting");
 		// The error goes out first. Returning false then skips the game's RPC_PeerInfo, so the
 		// peer is never admitted.
-		rpc.Invoke("Error", new object[] { 3 });
+		rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
 		return false;
 	}
 }
