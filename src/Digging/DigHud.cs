@@ -142,8 +142,8 @@ public static class DigHud
             player.Message(MessageHud.MessageType.Center, on ? "$hearthbelow_preview_on" : "$hearthbelow_preview_off");
         }
 
-        var digging = ToggleExtensions.IsOn(HearthBelowPlugin.VoxelDigging);
-        var previewing = digging && ToggleExtensions.IsOn(HearthBelowPlugin.DigPreview);
+        var digging = HearthBelowPlugin.VoxelDigging.IsOn();
+        var previewing = digging && HearthBelowPlugin.DigPreview.IsOn();
 
         var tool = previewing
             ? DigSettings.EquippedDigTool(player)
@@ -152,7 +152,7 @@ public static class DigHud
         // by Shown and the scroll clamp.
         _radiusCap = ToolLimits.Radius(tool);
 
-        bool hidden = ToggleExtensions.IsOn(HearthBelowPlugin.DigPreviewHideRunning) && player.IsRunning();
+        bool hidden = HearthBelowPlugin.DigPreviewHideRunning.IsOn() && player.IsRunning();
         bool previewActive = tool != null && !player.IsDead() && !player.InPlaceMode() && !InputBlocked() && !hidden;
         bool held = previewActive && Held(HearthBelowPlugin.DigControlsModifier.Value);
 
@@ -416,9 +416,9 @@ public static class DigHud
         _projector.EdgeTint = HearthBelowPlugin.DigPreviewOutlineColor.Value;
         _projector.CenterAlpha = HearthBelowPlugin.DigPreviewFillCenterAlpha.Value;
         _projector.EdgeAlpha = HearthBelowPlugin.DigPreviewFillEdgeAlpha.Value;
-        _projector.ShowFill = ToggleExtensions.IsOn(HearthBelowPlugin.DigPreviewFill);
-        _projector.ShowOutline = ToggleExtensions.IsOn(HearthBelowPlugin.DigPreviewOutline);
-        _projector.ShowImpact = ToggleExtensions.IsOn(HearthBelowPlugin.DigPreviewImpact);
+        _projector.ShowFill = HearthBelowPlugin.DigPreviewFill.IsOn();
+        _projector.ShowOutline = HearthBelowPlugin.DigPreviewOutline.IsOn();
+        _projector.ShowImpact = HearthBelowPlugin.DigPreviewImpact.IsOn();
         _projector.ImpactSize = HearthBelowPlugin.DigPreviewImpactSize.Value;
 
         // Stronger while the modifier is held.
@@ -570,7 +570,7 @@ public static class DigHud
 
         // The tool is not null here, because Update returns before this call whenever the preview
         // is inactive, and an inactive preview includes having no tool.
-        string toolName = ToggleExtensions.IsOn(HearthBelowPlugin.DigReadoutToolName)
+        string toolName = HearthBelowPlugin.DigReadoutToolName.IsOn()
             ? Localization.instance.Localize(tool.m_shared.m_name) + "   <color=#8C8880>|</color>   "
             : "";
         string shape = Localization.instance.Localize(DigSettings.Shape == HearthBelowPlugin.DigShape.Cube ? "$hearthbelow_shape_cube" : "$hearthbelow_shape_sphere");
