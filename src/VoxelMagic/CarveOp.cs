@@ -24,29 +24,15 @@ public struct CarveOp
 	/// Sequence, Type and the other fields are not part of the key, so records sharing Id and Point
 	/// count as duplicates.
 	/// </summary>
-	public CarveOp.Key DedupKey => new(Id, Point);
+	public Key DedupKey => new(Id, Point);
 
-	public bool IsCarve
-	{
-		get
-		{
-			var type = Type;
-			return type is 0 or 3;
-		}
-	}
+	public bool IsCarve => Type is 0 or 3;
 
 	public bool IsCube => Shape == 1;
 
 	public bool IsBox => Shape == 2;
 
-	public bool IsPlane
-	{
-		get
-		{
-			var type = Type;
-			return type is 2 or 4 or 5;
-		}
-	}
+	public bool IsPlane => Type is 2 or 4 or 5;
 
 	/// <summary>How far from the point the affected keys can sit, for the dirty-region calculation.</summary>
 	public float Reach => Type == 3 ? Mathf.Max(Radius, Depth) : Radius;
@@ -119,7 +105,7 @@ public struct CarveOp
 
 		public Key(int id, Vector3 point)
 		{
-			this._id = id;
+			_id = id;
 			_x = point.x;
 			_y = point.y;
 			_z = point.z;
