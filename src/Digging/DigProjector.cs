@@ -519,7 +519,7 @@ public class DigProjector : MonoBehaviour
 
         // Lifted slightly more than SurfaceOffset off the plane, along the normal only. The mark
         // is not camera-biased and is not projected onto the terrain.
-        Vector3 lift = normal * 0.099999994f;
+        Vector3 lift = normal * (SurfaceOffset + 0.02f);
 
         // Solid core and an outer ring.
         Disc(right, up, lift, 0f, size * 0.28f, 14);
